@@ -97,9 +97,8 @@ public class BattleStateDebug : MonoBehaviour
 
         for (int i = 0; i < count; i++)
         {
-            OccultRunCardInstance card = battle.hand[i];
-            // The formatted text is discarded here and not logged.
-            CardTextFormatter.Format(card.runCard, database);
+            BattleCardInstance card = battle.hand[i];
+            Debug.Log($"[BattleStateDebug] Hand {i}: {CardTextFormatter.Format(card.runCard, database)}");
         }
     }
 }

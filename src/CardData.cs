@@ -33,6 +33,15 @@ public class CardData
 }
 
 /// <summary>
+/// JsonUtility-обертка для cards.json.
+/// </summary>
+[Serializable]
+public class CardsJson
+{
+    public List<CardData> cards = new List<CardData>();
+}
+
+/// <summary>
 /// JSON класс персонажей
 /// </summary>
 [Serializable]
@@ -236,4 +245,13 @@ public class EnemyData
     public List<string> preferredCounterElementIds = new List<string>();
     public List<string> preferredCounterComboTags = new List<string>();
     public List<EnemyRuleData> rules = new List<EnemyRuleData>();
+}
+
+/// <summary>
+/// JsonUtility-обертка для enemies.json.
+/// </summary>
+[Serializable]
+public class EnemiesJson
+{
+    public List<EnemyData> enemies = new List<EnemyData>();
 }

@@ -1,0 +1,11 @@
+public enum BattlePhase
+{
+    None,
+    Intro,
+    PlayerDrawChoice,
+    PlayerDiscardChoice,
+    PlayerAction,
+    EnemyTurn,
+    Won,
+    Lost
+}

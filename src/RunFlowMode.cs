@@ -1,0 +1,11 @@
+public enum RunFlowMode
+{
+    None,
+    MapExplore,
+    Battle,
+    RewardSelect,
+    PathChoice,
+    Event,
+    RunWon,
+    RunLost
+}

@@ -1,0 +1,8 @@
+public enum RunPathNodeType
+{
+    Battle,
+    ElementUpgrade,
+    ValueUpgrade,
+    Exchange,
+    DestroyForAttempt
+}
