@@ -21,6 +21,9 @@ namespace UnityEngine
 
         internal static List<GameObject> LiveObjects() => new List<GameObject>(liveObjects);
 
+        // The objects without a parent, in creation order (what a scene's hierarchy lists at the top).
+        public static List<GameObject> RootObjects() => liveObjects.FindAll(go => go.transform.parent == null);
+
         // Destroys every object and clears the engine's state, so a test can build a fresh scene.
         public static void Reset()
         {
