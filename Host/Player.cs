@@ -36,15 +36,19 @@ namespace OccultHost
         }
 
         /// <summary>
-        /// Runs until the screen has stayed the same for a second of game time (at most maxSeconds).
+        /// Runs until the screen has stayed the same for a second of game time with no coroutine
+        /// running, or for three seconds whatever runs (at most maxSeconds).
         /// </summary>
-        public void Settle(float maxSeconds = 12f)
+        public void Settle(float maxSeconds = 20f)
         {
             string last = Screen();
             float stableSince = Time.time;
             float end = Time.time + maxSeconds;
-            while (Time.time < end && Time.time - stableSince < 1f)
+            while (Time.time < end)
             {
+                float stable = Time.time - stableSince;
+                if (stable >= 3f || (stable >= 1f && EngineLoop.RunningCoroutines == 0))
+                    return;
                 EngineLoop.Step(FrameStep);
                 string now = Screen();
                 if (now != last)
@@ -173,7 +177,10 @@ namespace OccultHost
             {
                 SpriteRenderer renderer = collider.GetComponent<SpriteRenderer>();
                 string sprite = renderer != null && renderer.enabled && renderer.sprite != null ? renderer.sprite.name : "-";
-                clickables.Append("  [").Append(collider.gameObject.name).Append("] ").Append(sprite);
+                clickables.Append("  [").Append(collider.gameObject.name).Append(']');
+                if (collider.transform.parent != null && CountNamed(colliders, collider.gameObject.name) > 1)
+                    clickables.Append(" in ").Append(collider.transform.parent.name);
+                clickables.Append(' ').Append(sprite);
                 foreach (TMP_Text text in collider.GetComponentsInChildren<TMP_Text>())
                 {
                     shownWithClickable.Add(text);
@@ -195,6 +202,9 @@ namespace OccultHost
 
             return "screen:\n" + texts + "clickable:\n" + clickables;
         }
+
+        private static int CountNamed(List<Collider2D> colliders, string name) =>
+            colliders.FindAll(c => c.gameObject.name == name).Count;
 
         private static bool IsVisible(TMP_Text text) =>
             text.isActiveAndEnabled && text.color.a > 0.05f && !string.IsNullOrWhiteSpace(text.text);

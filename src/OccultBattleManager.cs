@@ -649,7 +649,9 @@ public class OccultBattleManager : MonoBehaviour
     /// </summary>
     private IEnumerator ChooseDrawFromDeckRoutine()
     {
-        
+        // Resumes next frame, so the handle is stored before the routine can clear it.
+        yield return null;
+
         if (CurrentBattle == null)
         {
             drawFromDeckRoutine = null;

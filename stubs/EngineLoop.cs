@@ -15,6 +15,9 @@ namespace UnityEngine
 
         public static int FrameCount { get; private set; }
 
+        // Coroutines still running (the host waits for them to finish before it prints).
+        public static int RunningCoroutines => Coroutines.Count;
+
         internal static void Register(GameObject go) => liveObjects.Add(go);
 
         internal static void Unregister(GameObject go) => liveObjects.Remove(go);
@@ -270,6 +273,8 @@ namespace UnityEngine
         private static readonly List<Coroutine> running = new List<Coroutine>();
 
         internal static void Clear() => running.Clear();
+
+        internal static int Count => running.FindAll(c => !c.Done).Count;
 
         internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine)
         {
