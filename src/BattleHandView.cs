@@ -2025,6 +2025,14 @@ public class BattleHandView : MonoBehaviour
             return;
         }
 
+        // Once a drag starts, it owns input until release. Hover and new presses are ignored
+        // meanwhile.
+        if (draggedBinding != null)
+        {
+            UpdateDrag(mouseWorld, cursor.LeftReleasedThisFrame);
+            return;
+        }
+
         // Кнопки — независимые 2D-объекты.
         // Если курсор над SceneButton2D, карты под ним не подсвечиваем и не перетаскиваем.
         if (IsPointerOverSceneButton(mouseWorld))
@@ -2037,14 +2045,6 @@ public class BattleHandView : MonoBehaviour
         if (manager != null && manager.CurrentBattle != null && manager.CurrentBattle.waitingForJokerChoice)
         {
             ClearHover();
-            return;
-        }
-
-        // Once a drag starts, it owns input until release. Hover and new presses are ignored
-        // meanwhile.
-        if (draggedBinding != null)
-        {
-            UpdateDrag(mouseWorld, cursor.LeftReleasedThisFrame);
             return;
         }
 

@@ -860,7 +860,7 @@ public class RunMovementScreenView : MonoBehaviour
         CreateText("Title", "Ран завершён", Centered(0f, titleY), titleFontSize);
         CreateText(
             "Description",
-            "Ты дошел до конца, но путь не замкнулся, \nЛес затаился, и идол проснулся.\nЧто ждtт героя за древним холмом -\nТы, Дух извне, узнаешь потом!\n\nспасибо, что сыграли",
+            "Ты дошел до конца, но путь не замкнулся, \nЛес затаился, и идол проснулся.\nЧто ждёт героя за древним холмом -\nТы, Дух извне, узнаешь потом!\n\nспасибо, что сыграли",
             Centered(0f, 0.5f),
             descriptionFontSize
         );
