@@ -73,6 +73,20 @@ public sealed class Game : IDisposable
     }
 
     /// <summary>
+    /// Plays the first battle of the seeded run to a win with the four 4s of its opening hand:
+    /// the reward screen is up.
+    /// </summary>
+    public Game WinFirstBattle()
+    {
+        StartRun();
+        DrawAndDiscard();
+        foreach ((string element, int value) in new[] { ("none", 4), ("spirit", 4), ("shadow", 4), ("none", 4) })
+            Click(HandCard(HandIndex(card => card.ElementId == element && card.Value == value)));
+        Click("PlayButton");
+        return this;
+    }
+
+    /// <summary>
     /// Replaces the hand with the given cards (element, value; "joker" for a joker), for the rule
     /// tests that call the battle manager directly.
     /// </summary>
