@@ -15,12 +15,8 @@ namespace UnityEngine
             this.y = y;
         }
 
-        public static Vector2 zero => new Vector2(0f, 0f);
-
         public float sqrMagnitude => x * x + y * y;
-        public float magnitude => (float)Math.Sqrt(sqrMagnitude);
-
-        public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
+        public static float Distance(Vector2 a, Vector2 b) => (float)Math.Sqrt((a - b).sqrMagnitude);
 
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
@@ -62,17 +58,15 @@ namespace UnityEngine
         public static Vector3 zero => new Vector3(0f, 0f, 0f);
         public static Vector3 one => new Vector3(1f, 1f, 1f);
         public static Vector3 up => new Vector3(0f, 1f, 0f);
-        public static Vector3 right => new Vector3(1f, 0f, 0f);
         public static Vector3 forward => new Vector3(0f, 0f, 1f);
 
         public float sqrMagnitude => x * x + y * y + z * z;
-        public float magnitude => (float)Math.Sqrt(sqrMagnitude);
 
         public Vector3 normalized
         {
             get
             {
-                float m = magnitude;
+                float m = (float)Math.Sqrt(sqrMagnitude);
                 return m > 1e-5f ? this / m : zero;
             }
         }
@@ -132,35 +126,11 @@ namespace UnityEngine
             return qy * qx * qz;
         }
 
-        public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
-
         private static Quaternion AxisAngle(float ax, float ay, float az, float degrees)
         {
             double half = degrees * Math.PI / 360.0;
             float s = (float)Math.Sin(half);
             return new Quaternion(ax * s, ay * s, az * s, (float)Math.Cos(half));
-        }
-
-        public Vector3 eulerAngles
-        {
-            get
-            {
-                Vector3 f = this * Vector3.forward;
-                Vector3 u = this * Vector3.up;
-                float pitch = (float)Math.Asin(Mathf.Clamp(-f.y, -1f, 1f));
-                float yaw = (float)Math.Atan2(f.x, f.z);
-                Quaternion noRoll = Euler(pitch * Mathf.Rad2Deg, yaw * Mathf.Rad2Deg, 0f);
-                Vector3 u0 = noRoll * Vector3.up;
-                Vector3 r0 = noRoll * Vector3.right;
-                float roll = (float)Math.Atan2(-(u.x * r0.x + u.y * r0.y + u.z * r0.z), u.x * u0.x + u.y * u0.y + u.z * u0.z);
-                return new Vector3(Repeat360(pitch * Mathf.Rad2Deg), Repeat360(yaw * Mathf.Rad2Deg), Repeat360(roll * Mathf.Rad2Deg));
-            }
-        }
-
-        private static float Repeat360(float degrees)
-        {
-            float r = degrees % 360f;
-            return r < 0f ? r + 360f : r;
         }
 
         public static Quaternion Inverse(Quaternion q) => new Quaternion(-q.x, -q.y, -q.z, q.w);
@@ -299,7 +269,6 @@ namespace UnityEngine
     {
         public const float PI = (float)Math.PI;
         public const float Deg2Rad = PI / 180f;
-        public const float Rad2Deg = 180f / PI;
 
         public static float Abs(float v) => Math.Abs(v);
         public static int Abs(int v) => Math.Abs(v);
@@ -331,12 +300,7 @@ namespace UnityEngine
 
     public static class Random
     {
-        private static System.Random generator = new System.Random();
-
-        public static void InitState(int seed)
-        {
-            generator = new System.Random(seed);
-        }
+        private static readonly System.Random generator = new System.Random();
 
         public static float value => (float)generator.NextDouble();
 

@@ -85,10 +85,6 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         private bool activeSelfValue = true;
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name)
         {
             this.name = name;
@@ -274,10 +270,9 @@ namespace UnityEngine
                 routine.stopped = true;
         }
 
-        public void StopAllCoroutines() => Coroutines.StopAll(this);
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         [SerializeField] private Vector3 m_LocalPosition = Vector3.zero;
         [SerializeField] private Quaternion m_LocalRotation = Quaternion.identity;
@@ -290,17 +285,11 @@ namespace UnityEngine
         public Quaternion localRotation { get => m_LocalRotation; set => m_LocalRotation = value; }
         public Vector3 localScale { get => m_LocalScale; set => m_LocalScale = value; }
 
-        public Transform parent
-        {
-            get => parentRef;
-            set => SetParent(value, true);
-        }
+        public Transform parent => parentRef;
 
         public int childCount => children.Count;
 
         public Transform GetChild(int index) => children[index];
-
-        public IEnumerator GetEnumerator() => new List<Transform>(children).GetEnumerator();
 
         public Vector3 position
         {
@@ -341,8 +330,6 @@ namespace UnityEngine
         {
             m_LocalRotation = m_LocalRotation * Quaternion.Euler(xAngle, yAngle, zAngle);
         }
-
-        public void SetParent(Transform newParent) => SetParent(newParent, true);
 
         public void SetParent(Transform newParent, bool worldPositionStays)
         {

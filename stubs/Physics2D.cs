@@ -16,7 +16,7 @@ namespace UnityEngine
     public sealed class BoxCollider2D : Collider2D
     {
         [SerializeField] private Vector2 m_Size = new Vector2(1f, 1f);
-        [SerializeField] private Vector2 m_Offset = Vector2.zero;
+        [SerializeField] private Vector2 m_Offset;
 
         public Vector2 size { get => m_Size; set => m_Size = value; }
         public Vector2 offset { get => m_Offset; set => m_Offset = value; }

@@ -16,8 +16,6 @@ namespace UnityEngine
         public int sortingOrder { get => m_SortingOrder; set => m_SortingOrder = value; }
         public string sortingLayerName { get => m_SortingLayerName; set => m_SortingLayerName = value; }
 
-        public bool isVisible => m_Enabled && gameObject.activeInHierarchy;
-
         // World bounds of the drawn area around the object's position.
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
     }
@@ -68,10 +66,9 @@ namespace UnityEngine
 
     public sealed class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
+        private Rect rect;
+        private Vector2 pivot;
+        private float pixelsPerUnit;
 
         // Size in world units with the pivot at the local origin.
         public Bounds bounds
@@ -89,9 +86,8 @@ namespace UnityEngine
             return new Sprite
             {
                 name = texture != null ? texture.name : string.Empty,
-                texture = texture,
                 rect = rect,
-                pivot = new Vector2(pivot.x, pivot.y),
+                pivot = pivot,
                 pixelsPerUnit = pixelsPerUnit
             };
         }
@@ -121,8 +117,6 @@ namespace UnityEngine
         public int height { get; }
 
         public void SetPixel(int x, int y, Color color) => pixels[y * width + x] = color;
-
-        public Color GetPixel(int x, int y) => pixels[y * width + x];
 
         // Uploads to the graphics card in the engine; nothing to do here.
         public void Apply()
@@ -155,11 +149,8 @@ namespace UnityEngine
 
         public void SetFloat(int id, float value) => floats[id] = value;
 
-        public float GetFloat(int id) => floats.TryGetValue(id, out float value) ? value : 0f;
-
         public void SetColor(int id, Color value) => colors[id] = value;
 
-        public Color GetColor(int id) => colors.TryGetValue(id, out Color value) ? value : Color.clear;
     }
 
     [Serializable]
