@@ -71,7 +71,7 @@ namespace UnityEngine
         }
 
         private static bool IsSerialized(FieldInfo field) =>
-            !field.IsStatic && !field.IsInitOnly && !field.IsLiteral && !field.IsNotSerialized &&
+            !field.IsStatic && !field.IsInitOnly && !field.IsLiteral && !field.IsDefined(typeof(NonSerializedAttribute), false) &&
             (field.IsPublic || field.IsDefined(typeof(SerializeField), false)) &&
             !typeof(Delegate).IsAssignableFrom(field.FieldType);
 
