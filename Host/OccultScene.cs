@@ -64,9 +64,9 @@ namespace OccultHost
             Transform prefabs = Wire.Child(root, "Prefabs").transform;
             prefabs.gameObject.SetActive(false);
             GameObject cardPrefab = CreateCardPrefab(prefabs);
-            GameObject framePrefab = CreateButtonPrefab(prefabs, "FrameButton", "frame", 2.2f, 3f, -1.8f, "CardAnchor");
-            GameObject passPrefab = CreateButtonPrefab(prefabs, "PassButton", "pass_button", 3f, 0.9f, 0f, null);
-            GameObject elementPrefab = CreateButtonPrefab(prefabs, "ElementButton", "element_button", 1.4f, 1.4f, -0.9f, "IconAnchor");
+            GameObject framePrefab = CreateButton(prefabs, "FrameButton", "frame", 2.2f, 3f, -1.8f, "CardAnchor");
+            GameObject passPrefab = CreateButton(prefabs, "PassButton", "pass_button", 3f, 0.9f, 0f, null);
+            GameObject elementPrefab = CreateButton(prefabs, "ElementButton", "element_button", 1.4f, 1.4f, -0.9f, "IconAnchor");
             GameObject jokerPrefab = CreateJokerChoicePrefab(prefabs);
 
             CreateManagers(root, dataDirectory);
@@ -227,15 +227,11 @@ namespace OccultHost
 
         private static SceneButton2D CreateSceneButton(Transform parent, string name, string title, float x, float y, UnityEngine.Events.UnityAction action)
         {
-            GameObject buttonObject = Wire.Child(parent, name, x, y);
-            SpriteRenderer renderer = Wire.Sprite(buttonObject, "button", 2.2f, 0.8f, 30);
-            BoxCollider2D box = Wire.Box(buttonObject, 2.2f, 0.8f);
-            TextMeshPro label = Wire.Text(buttonObject.transform, "Label", 0f, 0f, 2.5f);
-            SceneButton2D button = buttonObject.AddComponent<SceneButton2D>();
+            GameObject buttonObject = CreateButton(parent, name, "button", 2.2f, 0.8f, 0f, null);
+            buttonObject.transform.localPosition = new Vector3(x, y, 0f);
+            buttonObject.GetComponent<SpriteRenderer>().sortingOrder = 30;
+            SceneButton2D button = buttonObject.GetComponent<SceneButton2D>();
             Wire.Set(button, "buttonTitle", title);
-            Wire.Set(button, "spriteRenderer", renderer);
-            Wire.Set(button, "buttonCollider", box);
-            Wire.Set(button, "labelTmp", label);
             button.SetClickAction(action);
             return button;
         }
@@ -256,9 +252,9 @@ namespace OccultHost
             return card;
         }
 
-        private static GameObject CreateButtonPrefab(Transform prefabs, string name, string art, float width, float height, float labelY, string anchorName)
+        private static GameObject CreateButton(Transform parent, string name, string art, float width, float height, float labelY, string anchorName)
         {
-            GameObject buttonObject = Wire.Child(prefabs, name);
+            GameObject buttonObject = Wire.Child(parent, name);
             SpriteRenderer renderer = Wire.Sprite(buttonObject, art, width, height);
             BoxCollider2D box = Wire.Box(buttonObject, width, height);
             TextMeshPro label = Wire.Text(buttonObject.transform, "Label", 0f, labelY, 2.5f);
@@ -273,7 +269,7 @@ namespace OccultHost
 
         private static GameObject CreateJokerChoicePrefab(Transform prefabs)
         {
-            GameObject buttonObject = CreateButtonPrefab(prefabs, "JokerChoiceButton", "joker_choice_button", 1.2f, 1.6f, 0f, null);
+            GameObject buttonObject = CreateButton(prefabs, "JokerChoiceButton", "joker_choice_button", 1.2f, 1.6f, 0f, null);
             SpriteRenderer icon = Wire.Sprite(Wire.Child(buttonObject.transform, "Icon", 0f, 0.4f), "blood", 0.6f, 0.6f);
             JokerCardChoiceOverlay2D overlay = buttonObject.AddComponent<JokerCardChoiceOverlay2D>();
             Wire.Set(overlay, "sceneButton", buttonObject.GetComponent<SceneButton2D>());

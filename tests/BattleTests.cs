@@ -185,9 +185,7 @@ public class BattleTests
     {
         using (Game game = new Game().StartRun())
         {
-            game.DrawAndDiscard();
-            foreach ((string element, int value) in new[] { ("none", 4), ("spirit", 4), ("shadow", 4), ("none", 4) })
-                ClickHand(game, element, value);
+            game.StageFours();
             Assert.True(game.Player.Click("PlayButton"));
             game.Player.Wait(1f);
             Assert.Equal(0, game.Battle.enemyHp);

@@ -41,15 +41,20 @@ public sealed class Game : IDisposable
     /// </summary>
     public Game StartRun()
     {
-        Player.Settle();
-        Player.Hold(1f);
-        Player.Settle();
+        SkipPoem();
         for (int i = 0; i < 5; i++)
         {
             Click("BTN_Fullscreen_Pass_Generated");
         }
 
         return this;
+    }
+
+    public void SkipPoem()
+    {
+        Player.Settle();
+        Player.Hold(1f);
+        Player.Settle();
     }
 
     public void Click(string name)
@@ -79,11 +84,19 @@ public sealed class Game : IDisposable
     public Game WinFirstBattle()
     {
         StartRun();
+        StageFours();
+        Click("PlayButton");
+        return this;
+    }
+
+    /// <summary>
+    /// Draws, discards and stages the four 4s of the seeded first hand: 24 damage, a lethal combo.
+    /// </summary>
+    public void StageFours()
+    {
         DrawAndDiscard();
         foreach ((string element, int value) in new[] { ("none", 4), ("spirit", 4), ("shadow", 4), ("none", 4) })
             Click(HandCard(HandIndex(card => card.ElementId == element && card.Value == value)));
-        Click("PlayButton");
-        return this;
     }
 
     /// <summary>

@@ -86,9 +86,7 @@ public class StartTests
     public void RulesPagesEndByStartingARunForTheBaseCharacter()
     {
         using Game game = new Game();
-        game.Player.Settle();
-        game.Player.Hold(1f);
-        game.Player.Settle();
+        game.SkipPoem();
         foreach (string title in new[] { "Правила", "Комбинации", "Урон", "Особые эффекты", "Попытки" })
         {
             Assert.Contains(title, game.Player.Screen());
@@ -113,9 +111,7 @@ public class StartTests
     public void RunStartSwitchesToTheBattleScreenAndStartsTheBattleOnce()
     {
         using Game game = new Game();
-        game.Player.Settle();
-        game.Player.Hold(1f);
-        game.Player.Settle();
+        game.SkipPoem();
         for (int i = 0; i < 4; i++)
             game.Click("BTN_Fullscreen_Pass_Generated");
         Assert.True(game.Scene.MovementRoot.activeSelf);
