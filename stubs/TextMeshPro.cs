@@ -1,4 +1,4 @@
-// Stand-in for TextMeshPro: the text components keep the text, colour, size and layout values the
+// Stand-in for the Unity engine (its TextMeshPro package): the text components keep the text, colour, size and layout values the
 // scripts set and read back, and draw nothing.
 using UnityEngine;
 

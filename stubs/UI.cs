@@ -1,4 +1,4 @@
-// Stand-in for Unity UI: the scripts only name the namespace.
+// Stand-in for the Unity engine (its UI package): the scripts only name the namespace.
 namespace UnityEngine.UI
 {
     internal static class NamespaceMarker
