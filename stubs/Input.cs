@@ -1,5 +1,6 @@
-// Stand-in for the Unity engine (its Input System package): the mouse. The device is a stand-in that the host and tests
-// move and press; each button answers the same however often it is read in one frame.
+// Stand-in for the Unity engine (its Input System package): the mouse. The device is a stand-in
+// that the host and tests move and press; each button answers the same however often it is read in
+// one frame.
 namespace UnityEngine.InputSystem
 {
     public sealed class Mouse

@@ -1,5 +1,5 @@
-// Stand-in for the Unity engine (its TextMeshPro package): the text components keep the text, colour, size and layout values the
-// scripts set and read back, and draw nothing.
+// Stand-in for the Unity engine (its TextMeshPro package): the text components keep the text,
+// colour, size and layout values the scripts set and read back, and draw nothing.
 using UnityEngine;
 
 namespace TMPro
