@@ -3,6 +3,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using UnityEngine.InputSystem;
 
@@ -20,9 +21,7 @@ namespace UnityEngine
 
         internal static void Register(GameObject go) => liveObjects.Add(go);
 
-        internal static void Unregister(GameObject go) => liveObjects.Remove(go);
-
-        internal static List<GameObject> LiveObjects() => new List<GameObject>(liveObjects);
+        internal static IReadOnlyList<GameObject> LiveObjects() => liveObjects;
 
         // The objects without a parent, in creation order (what a scene's hierarchy lists at the top).
         public static List<GameObject> RootObjects() => liveObjects.FindAll(go => go.transform.parent == null);
@@ -30,7 +29,7 @@ namespace UnityEngine
         // Destroys every object and clears the engine's state, so a test can build a fresh scene.
         public static void Reset()
         {
-            foreach (GameObject go in LiveObjects())
+            foreach (GameObject go in new List<GameObject>(liveObjects))
             {
                 if (go.transform.parent == null && !go.isDestroyed)
                     DestroyNow(go);
@@ -139,7 +138,7 @@ namespace UnityEngine
             foreach (Component c in new List<Component>(go.components))
                 FinishDestroy(c);
             go.isDestroyed = true;
-            go.OnDestroyedByEngine();
+            liveObjects.Remove(go);
         }
 
         private static void FinishDestroy(Component c)
@@ -209,12 +208,9 @@ namespace UnityEngine
                 Invoke(mb, enabled ? "OnEnable" : "OnDisable");
         }
 
-        internal static void ActivationChanged(GameObject root, bool active)
-        {
-            Visit(root, active);
-        }
-
-        private static void Visit(GameObject go, bool active)
+        // The object's activeInHierarchy has changed: Awake/OnEnable or OnDisable for it and the
+        // active objects under it.
+        internal static void ActivationChanged(GameObject go, bool active)
         {
             if (!go.activeSelf || go.isDestroyed)
                 return;
@@ -233,7 +229,7 @@ namespace UnityEngine
             }
 
             foreach (Transform child in new List<Transform>(go.transform.children))
-                Visit(child.gameObject, active);
+                ActivationChanged(child.gameObject, active);
         }
     }
 
@@ -274,7 +270,7 @@ namespace UnityEngine
 
         internal static void Clear() => running.Clear();
 
-        internal static int Count => running.FindAll(c => !c.Done).Count;
+        internal static int Count => running.Count(c => !c.Done);
 
         internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine)
         {

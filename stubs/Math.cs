@@ -242,11 +242,6 @@ namespace UnityEngine
             center = (newMin + newMax) * 0.5f;
             extents = (newMax - newMin) * 0.5f;
         }
-
-        public bool Contains(Vector3 point) =>
-            point.x >= min.x && point.x <= max.x &&
-            point.y >= min.y && point.y <= max.y &&
-            point.z >= min.z && point.z <= max.z;
     }
 
     public struct Rect

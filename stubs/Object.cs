@@ -66,12 +66,6 @@ namespace UnityEngine
         {
         }
 
-        internal virtual void OnDestroyedByEngine()
-        {
-        }
-
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
-
         public static T Instantiate<T>(T original, Transform parent) where T : Object
         {
             if (IsNull(original))
@@ -151,11 +145,6 @@ namespace UnityEngine
             }
 
             return null;
-        }
-
-        internal override void OnDestroyedByEngine()
-        {
-            EngineLoop.Unregister(this);
         }
     }
 
@@ -269,7 +258,6 @@ namespace UnityEngine
             if (routine != null)
                 routine.stopped = true;
         }
-
     }
 
     public class Transform : Component

@@ -150,7 +150,6 @@ namespace UnityEngine
         public void SetFloat(int id, float value) => floats[id] = value;
 
         public void SetColor(int id, Color value) => colors[id] = value;
-
     }
 
     [Serializable]
