@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using TMPro;
 using UnityEngine;
 
@@ -35,6 +36,21 @@ namespace OccultHost
         public BattleStateDebug BattleDebug;
 
         public static string DefaultDataDirectory => Path.Combine(AppContext.BaseDirectory, "Data");
+
+        /// <summary>
+        /// The database's TextAsset fields and the data files they hold.
+        /// </summary>
+        public static readonly (string field, string file)[] DataFiles =
+        {
+            ("elementsJsonFile", "elements.json"),
+            ("cardsJsonFile", "cards.json"),
+            ("charactersJsonFile", "characters.json"),
+            ("starterDecksJsonFile", "starter_decks.json"),
+            ("medalsJsonFile", "medals.json"),
+            ("challengesJsonFile", "challenges.json"),
+            ("battleRulesJsonFile", "battle_rules.json"),
+            ("enemiesJsonFile", "enemies.json")
+        };
 
         /// <summary>
         /// Builds the scene. configure runs before the root is activated, so it can set values the
@@ -104,14 +120,8 @@ namespace OccultHost
         private void CreateManagers(Transform root, string dataDirectory)
         {
             Database = Wire.Child(root, "GameDatabase").AddComponent<OccultGameDatabase>();
-            Wire.Set(Database, "elementsJsonFile", Wire.Data(dataDirectory, "elements.json"));
-            Wire.Set(Database, "cardsJsonFile", Wire.Data(dataDirectory, "cards.json"));
-            Wire.Set(Database, "charactersJsonFile", Wire.Data(dataDirectory, "characters.json"));
-            Wire.Set(Database, "starterDecksJsonFile", Wire.Data(dataDirectory, "starter_decks.json"));
-            Wire.Set(Database, "medalsJsonFile", Wire.Data(dataDirectory, "medals.json"));
-            Wire.Set(Database, "challengesJsonFile", Wire.Data(dataDirectory, "challenges.json"));
-            Wire.Set(Database, "battleRulesJsonFile", Wire.Data(dataDirectory, "battle_rules.json"));
-            Wire.Set(Database, "enemiesJsonFile", Wire.Data(dataDirectory, "enemies.json"));
+            foreach ((string field, string file) in DataFiles)
+                Wire.Set(Database, field, Wire.Data(dataDirectory, file));
 
             RunManager = Wire.Child(root, "RunManager").AddComponent<OccultRunManager>();
             Wire.Set(RunManager, "beginRunOnStart", false);
@@ -200,8 +210,8 @@ namespace OccultHost
 
         private static void SetEnum(object target, string fieldName, string valueName)
         {
-            Type enumType = Wire.Get<object>(target, fieldName).GetType();
-            Wire.Set(target, fieldName, Enum.Parse(enumType, valueName));
+            FieldInfo field = Wire.Field(target, fieldName);
+            field.SetValue(target, Enum.Parse(field.FieldType, valueName));
         }
 
         private static HpBar2D CreateHpBar(Transform parent, string name, float x, float y)

@@ -117,34 +117,20 @@ namespace OccultHost
 
         public static Collider2D FindClickable(string name)
         {
-            foreach (Collider2D collider in ActiveColliders())
-            {
-                if (collider.gameObject.name == name)
-                    return collider;
-            }
-
-            foreach (Transform root in ActiveObjectsNamed(name))
-            {
-                foreach (Collider2D collider in root.GetComponentsInChildren<Collider2D>())
-                {
-                    if (collider.isActiveAndEnabled)
-                        return collider;
-                }
-            }
-
-            return null;
+            List<Collider2D> colliders = ActiveColliders();
+            Collider2D named = colliders.Find(collider => collider.gameObject.name == name);
+            return named != null ? named : colliders.Find(collider => HasAncestorNamed(collider.transform, name));
         }
 
-        private static IEnumerable<Transform> ActiveObjectsNamed(string name)
+        private static bool HasAncestorNamed(Transform transform, string name)
         {
-            foreach (Collider2D collider in ActiveColliders())
+            for (Transform t = transform.parent; t != null; t = t.parent)
             {
-                for (Transform t = collider.transform.parent; t != null; t = t.parent)
-                {
-                    if (t.name == name)
-                        yield return t;
-                }
+                if (t.name == name)
+                    return true;
             }
+
+            return false;
         }
 
         private static List<Collider2D> ActiveColliders()

@@ -8,6 +8,13 @@ using Xunit;
 /// </summary>
 public class BetweenBattlesTests
 {
+    private static void TakeFirstTwoRewards(Game game)
+    {
+        game.Click("Reward_reward_0001");
+        game.Click("Reward_reward_0002");
+        game.Click("BTN_Pass_Generated");
+    }
+
     [Fact]
     public void RewardsAllowTwoPicksAndConfirmAddsThemBeforeThePathChoice()
     {
@@ -36,9 +43,7 @@ public class BetweenBattlesTests
     public void ClickingAPathFrameEntersTheRoomItNames()
     {
         using Game game = new Game().WinFirstBattle();
-        game.Click("Reward_reward_0001");
-        game.Click("Reward_reward_0002");
-        game.Click("BTN_Pass_Generated");
+        TakeFirstTwoRewards(game);
 
         game.Click("Path_path_0001");
         Assert.Equal(RunFlowMode.Event, game.Run.flowMode);
@@ -52,9 +57,7 @@ public class BetweenBattlesTests
     public void ElementRoomGivesTheChosenElementThenTheBattlePathLeadsToTheNextBattle()
     {
         using Game game = new Game().WinFirstBattle();
-        game.Click("Reward_reward_0001");
-        game.Click("Reward_reward_0002");
-        game.Click("BTN_Pass_Generated");
+        TakeFirstTwoRewards(game);
         game.Click("Path_path_0002");
 
         RunEventState room = game.Run.currentEvent;
@@ -80,9 +83,7 @@ public class BetweenBattlesTests
     {
         using (Game game = new Game(scene => Wire.Set(scene.RunManager, "targetBattleCount", 1)).WinFirstBattle())
         {
-            game.Click("Reward_reward_0001");
-            game.Click("Reward_reward_0002");
-            game.Click("BTN_Pass_Generated");
+            TakeFirstTwoRewards(game);
             Assert.True(game.Run.isRunWon);
             string screen = game.Player.Screen();
             Assert.Contains("Ран завершён", screen);
@@ -92,9 +93,7 @@ public class BetweenBattlesTests
 
         using (Game game = new Game().StartRun())
         {
-            game.Scene.BattleManager.ApplyEnemyDamageToPlayer(99);
-            game.Scene.BattleManager.ApplyEnemyDamageToPlayer(99);
-            game.Player.Settle();
+            game.LoseBothAttempts();
             OccultRunState lost = game.Run;
             Assert.Contains("Переиграть", game.Player.Screen());
 

@@ -82,9 +82,7 @@ public class DisplayTests
         game.Player.Settle();
         Assert.Equal(0f, visual.localPosition.x, 2);
 
-        game.Scene.BattleManager.ApplyEnemyDamageToPlayer(99);
-        game.Scene.BattleManager.ApplyEnemyDamageToPlayer(99);
-        game.Player.Settle();
+        game.LoseBothAttempts();
         Assert.False(sprite.enabled);
     }
 
@@ -114,9 +112,7 @@ public class DisplayTests
         game.Click("MusicButton");
         Assert.True(battle.isPlaying);
 
-        game.Scene.BattleManager.ApplyEnemyDamageToPlayer(99);
-        game.Scene.BattleManager.ApplyEnemyDamageToPlayer(99);
-        game.Player.Settle();
+        game.LoseBothAttempts();
         Assert.False(battle.isPlaying);
         Assert.True(background.isPlaying);
         Assert.Equal(0.65f, background.volume, 3);

@@ -100,6 +100,16 @@ public sealed class Game : IDisposable
     }
 
     /// <summary>
+    /// Two lethal enemy hits: the first spends an attempt, the second loses the battle and the run.
+    /// </summary>
+    public void LoseBothAttempts()
+    {
+        Scene.BattleManager.ApplyEnemyDamageToPlayer(99);
+        Scene.BattleManager.ApplyEnemyDamageToPlayer(99);
+        Player.Settle();
+    }
+
+    /// <summary>
     /// Replaces the hand with the given cards (element, value; "joker" for a joker), for the rule
     /// tests that call the battle manager directly.
     /// </summary>

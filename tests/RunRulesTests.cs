@@ -157,12 +157,10 @@ public class RunRulesTests : IDisposable
     {
         EngineLoop.Reset();
         OccultGameDatabase database = new GameObject("Database").AddComponent<OccultGameDatabase>();
-        string[] files = { "elements", "cards", "characters", "starter_decks", "medals", "challenges", "battle_rules", "enemies" };
-        string[] fields = { "elementsJsonFile", "cardsJsonFile", "charactersJsonFile", "starterDecksJsonFile", "medalsJsonFile", "challengesJsonFile", "battleRulesJsonFile", "enemiesJsonFile" };
-        for (int i = 0; i < files.Length; i++)
+        foreach ((string field, string file) in OccultScene.DataFiles)
         {
-            string text = Wire.Data(OccultScene.DefaultDataDirectory, files[i] + ".json").text;
-            Wire.Set(database, fields[i], new TextAsset(edit(files[i], text)));
+            string text = Wire.Data(OccultScene.DefaultDataDirectory, file).text;
+            Wire.Set(database, field, new TextAsset(edit(System.IO.Path.GetFileNameWithoutExtension(file), text)));
         }
 
         database.LoadAll();
