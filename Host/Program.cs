@@ -5,8 +5,8 @@ namespace OccultHost
 {
     /// <summary>
     /// The start: builds the scene, runs frames at a fixed step and reads commands from standard
-    /// input: click NAME, hold SECONDS, wait SECONDS, quit. After each it lets the game settle and
-    /// prints the screen as text.
+    /// input: click NAME, drag FROM TO, hold SECONDS, wait SECONDS, quit. After each it lets the
+    /// game settle and prints the screen as text.
     /// </summary>
     public static class Program
     {
@@ -41,6 +41,13 @@ namespace OccultHost
                                 Console.WriteLine("nothing clickable named " + argument);
                             player.Settle();
                             break;
+                        case "drag":
+                            string[] names = argument.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                            Collider2D to = names.Length == 2 ? Player.FindClickable(names[1]) : null;
+                            if (to == null || !player.Drag(names[0], to.bounds.center))
+                                Console.WriteLine("nothing clickable named " + argument);
+                            player.Settle();
+                            break;
                         case "hold":
                             player.Hold(Player.ParseSeconds(argument));
                             player.Settle();
@@ -49,7 +56,7 @@ namespace OccultHost
                             player.Wait(Player.ParseSeconds(argument));
                             break;
                         default:
-                            Console.WriteLine("commands: click NAME, hold SECONDS, wait SECONDS, quit");
+                            Console.WriteLine("commands: click NAME, drag FROM TO, hold SECONDS, wait SECONDS, quit");
                             continue;
                     }
                 }

@@ -3804,7 +3804,7 @@ public class BattleHandView : MonoBehaviour
 
         // Иногда после перерендера остаются осиротевшие объекты
         // с тем же именем. Их тоже гасим, иначе на экране остаётся чёрный прямоугольник.
-        RemoveOrphanDimObjects();
+        RemoveOrphanDimObjects(dimObject);
 
         if (dimObject != null && dimRenderer != null)
         {
@@ -4070,11 +4070,12 @@ public class BattleHandView : MonoBehaviour
             }
 
             // Cleanup by name also removes generated children that are no longer in any list, for
-            // example after a script reload or an edit-mode preview.
+            // example after a script reload or an edit-mode preview. The current dim is kept; the
+            // render that follows decides whether it stays.
             if (child.name.StartsWith(SpawnedCardPrefix) ||
                 child.name.StartsWith(SpawnedJokerButtonPrefix) ||
                 child.name == DiscardHoverCrossName ||
-                child.name == JokerDimObjectName)
+                (child.name == JokerDimObjectName && child.gameObject != dimObject))
             {
                 DestroyCardObject(child.gameObject);
             }

@@ -80,6 +80,7 @@ public class DiscardTopCardView : MonoBehaviour
     private GameObject spawnedCardObject;
     private CardView spawnedCardView;
     private Collider2D spawnedCardCollider;
+    private CardView sortingOffsetCardView;
 
     private bool isHovered;
     private bool pressedOnCard;
@@ -387,9 +388,13 @@ public class DiscardTopCardView : MonoBehaviour
         RenderVisibleCard(battle, topDiscardCard);
 
         // Captures layout before applying the sorting offset, so the offset is added to the
-        // captured base orders.
+        // captured base orders. The last render's offset is taken back first, so it is added once.
+        if (sortingOffsetCardView == spawnedCardView)
+            spawnedCardView.ApplySortingOrderOffset(-sortingOrderOffset);
+
         spawnedCardView.CaptureLayoutState();
         spawnedCardView.ApplySortingOrderOffset(sortingOrderOffset);
+        sortingOffsetCardView = spawnedCardView;
         spawnedCardView.SetPlayableVisual(true);
 
         if (!CanClickPile())
@@ -401,7 +406,8 @@ public class DiscardTopCardView : MonoBehaviour
         switch (visualMode)
         {
             case PileVisualMode.DrawPileBack:
-                return HasDrawCards(battle);
+                // An empty deck stays shown while the discard can refill it, so it can be clicked.
+                return HasDrawCards(battle) || HasDiscardCards(battle);
 
             case PileVisualMode.DiscardPileBack:
                 return HasDiscardCards(battle);

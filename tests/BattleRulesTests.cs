@@ -47,6 +47,8 @@ public class BattleRulesTests
             battle.discardPile.AddRange(battle.drawPile);
             battle.drawPile.Clear();
             int cards = battle.discardPile.Count;
+            // The pile renders the empty deck before the player clicks it, as in play.
+            game.Scene.DrawPile.Refresh();
 
             Assert.True(game.Player.Click("DrawPile"));
             game.Player.Frames(3);

@@ -132,6 +132,9 @@ public class BattleTests
         Assert.True(game.Battle.currentComboAnalysis.requiresJokerChoice);
 
         game.Click("PlayButton");
+        game.Click("PlayButton");
+        // A second Play while the choice waits keeps the dim.
+        Assert.NotNull(GameObject.Find("BHV_JOKER_DIM"));
         Assert.True(game.Battle.waitingForJokerChoice);
         string screen = game.Player.Screen();
         foreach (string element in new[] { "none", "blood", "bone", "spirit", "ash", "shadow" })
@@ -150,10 +153,13 @@ public class BattleTests
     public void PassReturnsThePlayAreaDrawsAndHandsTheTurnToTheEnemy()
     {
         using Game game = new Game().StartRun();
+        int pileOrder = Player.FindClickable("DrawPile").GetComponent<SpriteRenderer>().sortingOrder;
         game.DrawAndDiscard();
         ClickHand(game, "none", 4);
 
         game.Click("PassButton");
+        // The pile card keeps its sorting order however often the pile renders.
+        Assert.Equal(pileOrder, Player.FindClickable("DrawPile").GetComponent<SpriteRenderer>().sortingOrder);
         Assert.Empty(game.Battle.playAreaCards);
         Assert.Equal(6, game.Battle.hand.Count);
         Assert.Equal(20, game.Battle.enemyHp);
