@@ -212,7 +212,7 @@ namespace UnityEngine
         // active objects under it.
         internal static void ActivationChanged(GameObject go, bool active)
         {
-            if (!go.activeSelf || go.isDestroyed)
+            if (go.isDestroyed)
                 return;
             foreach (Component c in new List<Component>(go.components))
             {
@@ -228,8 +228,12 @@ namespace UnityEngine
                 }
             }
 
+            // A child that is inactive itself is not changed by its parent.
             foreach (Transform child in new List<Transform>(go.transform.children))
-                ActivationChanged(child.gameObject, active);
+            {
+                if (child.gameObject.activeSelf)
+                    ActivationChanged(child.gameObject, active);
+            }
         }
     }
 
