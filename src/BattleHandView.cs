@@ -254,6 +254,7 @@ public class BattleHandView : MonoBehaviour
     private GameObject dimObject;
     private SpriteRenderer dimRenderer;
     private Sprite runtimePixelSprite;
+    private bool editorPreviewRefreshQueued;
     private System.Action pendingResolveAnimationCallback;
     private System.Action pendingEnemyDiscardAnimationCallback;
     private System.Action pendingReshuffleAnimationCallback;
@@ -313,6 +314,12 @@ public class BattleHandView : MonoBehaviour
     {
         if (!Application.isPlaying)
         {
+            if (editorPreviewRefreshQueued)
+            {
+                editorPreviewRefreshQueued = false;
+                RenderEditorPreview();
+            }
+
             return;
         }
 
@@ -643,12 +650,12 @@ public class BattleHandView : MonoBehaviour
 
         // The previous resolve callback is fired before it is replaced. Otherwise whoever
         // requested that animation would never be told it finished.
-        if (resolveAnimationRoutine != null)
+        while (resolveAnimationRoutine != null)
         {
             StopCoroutine(resolveAnimationRoutine);
             resolveAnimationRoutine = null;
-            // This callback may start a new request synchronously. resolveAnimationRoutine is
-            // already null by then, so the new routine is not stopped by mistake.
+            // This callback may start a new request synchronously. That request is replaced by
+            // this one in turn, so its routine is stopped and its callback fired on the next pass.
             FinishPendingResolveAnimationCallback();
         }
 
@@ -4103,6 +4110,7 @@ public class BattleHandView : MonoBehaviour
 
     private void QueueEditorPreviewRefresh()
     {
-        RenderEditorPreview();
+        // OnValidate may not create or destroy objects, so the edit-mode Update builds the preview.
+        editorPreviewRefreshQueued = true;
     }
 }

@@ -1030,7 +1030,7 @@ public class OccultBattleManager : MonoBehaviour
             return false;
         }
 
-        if (CurrentBattle.isResolvingCombo)
+        if (CurrentBattle.isResolvingCombo || CurrentBattle.isEndingPlayerTurn)
         {
             return false;
         }
@@ -1069,7 +1069,7 @@ public class OccultBattleManager : MonoBehaviour
             return false;
         }
 
-        if (CurrentBattle.isResolvingCombo)
+        if (CurrentBattle.isResolvingCombo || CurrentBattle.isEndingPlayerTurn)
         {
             return false;
         }
@@ -1304,7 +1304,9 @@ public class OccultBattleManager : MonoBehaviour
             return false;
         }
 
-        if (CurrentBattle.isResolvingCombo)
+        // The phase stays PlayerAction until the end-of-turn draw is done, so a turn already
+        // ending is refused here.
+        if (CurrentBattle.isResolvingCombo || CurrentBattle.isEndingPlayerTurn)
         {
             return false;
         }

@@ -412,9 +412,9 @@ public static class OccultComboEvaluator
         if (currentAnalysis.valid || currentAnalysis.requiresJokerChoice)
             return true;
 
-        // With nothing left to add, the answer falls back to the prefix check from the analysis.
+        // With nothing left to add, an invalid selection can never be completed.
         if (availableCards == null || availableCards.Count == 0)
-            return currentAnalysis.canBecomeValid;
+            return false;
 
         return CanCompleteRecursive(
             new List<BattleCardInstance>(selectedCards),
@@ -1097,9 +1097,9 @@ public static class OccultComboEvaluator
                 max = Mathf.Max(max, values[i]);
             }
 
-            // Straight prefix only needs distinct values whose spread is at most 7. It does not
-            // check whether the gaps could actually be filled within five cards.
-            straightPrefix = (max - min) <= HardMaxValue;
+            // Straight prefix only needs distinct values that five cards can still span, a spread
+            // of at most 4. It does not check whether the gaps could actually be filled.
+            straightPrefix = (max - min) <= 4;
         }
 
         return sameValuePrefix || sameElementPrefix || straightPrefix;

@@ -165,6 +165,15 @@ public class BattleTests
         Assert.Equal(20, game.Battle.enemyHp);
         Assert.Equal(2, game.Battle.turnNumber);
         Assert.Equal(BattlePhase.PlayerDrawChoice, game.Battle.phase);
+
+        // Pass clicked again while the turn ends draws no second card and starts no second turn end.
+        game.DrawAndDiscard();
+        Assert.True(game.Player.Click("PassButton"));
+        Assert.True(game.Battle.isEndingPlayerTurn);
+        Assert.True(game.Player.Click("PassButton"));
+        game.Player.Settle();
+        Assert.Equal(7, game.Battle.hand.Count);
+        Assert.Equal(3, game.Battle.turnNumber);
     }
 
     [Fact]
