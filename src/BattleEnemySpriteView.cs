@@ -110,6 +110,7 @@ public class BattleEnemySpriteView : MonoBehaviour
     private bool hasKnownEnemyHp;
 
     private Coroutine hitRoutine;
+    private Coroutine blinkRoutine;
     /// <summary>
     /// While true, Update skips breathing so that it does not overwrite the hit animation's
     /// position and rotation.
@@ -148,6 +149,10 @@ public class BattleEnemySpriteView : MonoBehaviour
     private void OnDisable()
     {
         Unsubscribe();
+        // Disabling stops the hit coroutines, so the hit is ended and the rest pose and colour
+        // put back; OnEnable then captures them again, not an animated pose.
+        StopHitReaction();
+        ResetVisualPose();
     }
 
     private void Update()
@@ -284,6 +289,10 @@ public class BattleEnemySpriteView : MonoBehaviour
     {
         Log("Battle started event received.");
 
+        // A hit still running, as after a restart, is ended first, so its pose and blink colour
+        // are not captured as the new rest pose.
+        StopHitReaction();
+        ResetVisualPose();
         SetupForBattle(battle);
         SetVisualVisible(true);
     }
@@ -418,10 +427,12 @@ public class BattleEnemySpriteView : MonoBehaviour
         if (enemySpriteRenderer == null)
             return;
 
-        // A new hit restarts the animation instead of stacking another one. The blink coroutine it
-        // started is not stopped here.
+        // A new hit restarts the animation and its blink instead of stacking another one.
         if (hitRoutine != null)
             StopCoroutine(hitRoutine);
+
+        if (blinkRoutine != null)
+            StopCoroutine(blinkRoutine);
 
         hitRoutine = StartCoroutine(HitReactionRoutine(damage));
     }
@@ -463,7 +474,7 @@ public class BattleEnemySpriteView : MonoBehaviour
             -hitTiltDegrees * side
         );
 
-        StartCoroutine(BlinkRoutine());
+        blinkRoutine = StartCoroutine(BlinkRoutine());
 
         float elapsed = 0f;
 
@@ -552,6 +563,12 @@ public class BattleEnemySpriteView : MonoBehaviour
         {
             StopCoroutine(hitRoutine);
             hitRoutine = null;
+        }
+
+        if (blinkRoutine != null)
+        {
+            StopCoroutine(blinkRoutine);
+            blinkRoutine = null;
         }
 
         isHitAnimating = false;

@@ -47,9 +47,10 @@ public class BattleHpBars : MonoBehaviour
 
     private void Start()
     {
-        // Start runs a second Refresh so the bars pick up managers whose Instance was set after
-        // OnEnable.
+        // Start subscribes and refreshes again so the bars pick up managers whose Instance was set
+        // after OnEnable; Subscribe keeps one subscription each.
         CacheRefs();
+        Subscribe();
         Refresh();
     }
 

@@ -144,9 +144,11 @@ public class HpBar2D : MonoBehaviour
     private Vector3 animatedRootBaseLocalPosition;
     private bool animatedRootBaseCached;
 
-    private Vector3 fillMaskFullScale = Vector3.one;
-    private Vector3 fillMaskFullPosition;
-    private bool fillMaskCached;
+    // Serialized, so a reload keeps the full size instead of reading the mask as an editor preview
+    // below one left it.
+    [SerializeField, HideInInspector] private Vector3 fillMaskFullScale = Vector3.one;
+    [SerializeField, HideInInspector] private Vector3 fillMaskFullPosition;
+    [SerializeField, HideInInspector] private bool fillMaskCached;
 
     private Vector3 damageFullScale = Vector3.one;
     private Vector3 damageFullPosition;
@@ -785,6 +787,11 @@ public class HpBar2D : MonoBehaviour
 
     private void RestoreAnimatedRootPosition()
     {
+        // Only play mode shakes the root. In edit mode it is left where the designer puts it,
+        // which may be this object itself.
+        if (!Application.isPlaying)
+            return;
+
         Transform root = ResolveAnimatedRoot();
 
         if (root == null)

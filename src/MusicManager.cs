@@ -46,6 +46,12 @@ public class MusicManager : MonoBehaviour
 
     private void Start()
     {
+        // A duplicate's Destroy is deferred, so it neither subscribes nor plays meanwhile.
+        if (Instance != this)
+        {
+            return;
+        }
+
         CacheRefs();
         Subscribe();
 
@@ -57,6 +63,11 @@ public class MusicManager : MonoBehaviour
 
     private void OnEnable()
     {
+        if (Instance != this)
+        {
+            return;
+        }
+
         // On first enable this runs before Start, and OccultBattleManager.Instance may still be
         // null here; Start retries both steps.
         CacheRefs();
@@ -103,15 +114,23 @@ public class MusicManager : MonoBehaviour
             battleSource = go.AddComponent<AudioSource>();
         }
 
-        // Every call resets both volumes to 0, so any caller that runs this fades up from silence
-        // rather than from the current level.
+        // A source that is not playing is set to 0, so it fades up from silence. A playing one
+        // keeps its level, so a fade-out starts from where it is.
         backgroundSource.loop = true;
         backgroundSource.playOnAwake = false;
-        backgroundSource.volume = 0f;
+
+        if (!backgroundSource.isPlaying)
+        {
+            backgroundSource.volume = 0f;
+        }
 
         battleSource.loop = true;
         battleSource.playOnAwake = false;
-        battleSource.volume = 0f;
+
+        if (!battleSource.isPlaying)
+        {
+            battleSource.volume = 0f;
+        }
     }
 
     private void Subscribe()

@@ -52,6 +52,10 @@ public class OccultMusicManager : MonoBehaviour
 
     private void OnEnable()
     {
+        // A duplicate's Destroy is deferred, so it neither subscribes nor plays meanwhile.
+        if (Instance != this)
+            return;
+
         CacheRefs();
         Subscribe();
 
@@ -64,6 +68,9 @@ public class OccultMusicManager : MonoBehaviour
 
     private void Start()
     {
+        if (Instance != this)
+            return;
+
         CacheRefs();
         Subscribe();
 
