@@ -63,8 +63,16 @@ public class RunEventChoiceView : MonoBehaviour
 
     private void OnDisable()
     {
-        Unsubscribe();
         ClearSpawned();
+    }
+
+    /// <summary>
+    /// With no root override the view hides itself by deactivating, so it stays subscribed while
+    /// disabled: the run's next change shows it again. The handlers go when it is destroyed.
+    /// </summary>
+    private void OnDestroy()
+    {
+        Unsubscribe();
     }
 
     private void CacheRefs()
@@ -193,6 +201,9 @@ public class RunEventChoiceView : MonoBehaviour
 
             if (card == null)
             {
+                // An empty slot keeps each later frame at its option's index.
+                spawnedCardFrames.Add(null);
+                spawnedCardBaseScales.Add(Vector3.one);
                 continue;
             }
 
@@ -413,8 +424,8 @@ public class RunEventChoiceView : MonoBehaviour
     }
 
     /// <summary>
-    /// Frame index i is matched to option index i. That match holds only when every option uid
-    /// resolved to a card, because skipped cards shift later frames down by one.
+    /// Frame index i is matched to option index i. An option uid with no card holds an empty slot,
+    /// so later frames keep their index.
     /// </summary>
     private void RefreshSelectionVisuals(OccultRunState run, RunEventState ev)
     {

@@ -158,6 +158,8 @@ public class RunFlowScreenController : MonoBehaviour
             return;
         }
 
+        // The first show keeps a screen set to start covered; its first transition fades it in.
+        bool keepStartCover = !startWithFadeHidden && currentShownMode == RunFlowMode.None;
         currentShownMode = mode;
 
         // A running transition is stopped so two fades cannot fight over the alpha. The new fade
@@ -171,7 +173,12 @@ public class RunFlowScreenController : MonoBehaviour
         if (immediate)
         {
             ApplyMode(mode);
-            SetFadeAlpha(0f);
+
+            if (!keepStartCover)
+            {
+                SetFadeAlpha(0f);
+            }
+
             TryStartPendingBattleIfAlreadyOnBattle();
             return;
         }

@@ -238,6 +238,7 @@ public class RunMovementScreenView : MonoBehaviour
     private int rulesPageIndex;
     private Coroutine openingRoutine;
     private SceneButton2D currentPassButton;
+    private Sprite onePixelSprite;
 
     private enum LocalScreenMode
     {
@@ -271,12 +272,21 @@ public class RunMovementScreenView : MonoBehaviour
     {
         CacheRefs();
         Subscribe();
-        Rebuild();
+
+        // OnDisable cleared the poem or the rules page, so the screen that was showing is built
+        // again; Rebuild leaves those two screens alone.
+        if (localScreenMode == LocalScreenMode.OpeningPoem)
+            PlayOpening();
+        else if (localScreenMode == LocalScreenMode.Rules)
+            RebuildRulesScreen();
+        else
+            Rebuild();
     }
 
     /// <summary>
     /// Only the opening routine is stopped here. Spawned objects are destroyed so nothing stays on
-    /// screen while the view is off.
+    /// screen while the view is off. An event animation cut short here leaves the event
+    /// unconfirmed, so the rebuilt screen takes clicks again.
     /// </summary>
     private void OnDisable()
     {
@@ -288,6 +298,7 @@ public class RunMovementScreenView : MonoBehaviour
             openingRoutine = null;
         }
 
+        isAnimating = false;
         ClearSpawned();
     }
 
@@ -1603,8 +1614,8 @@ public class RunMovementScreenView : MonoBehaviour
             yield return null;
         }
 
-        // The floating label is not in spawnedObjects, so it has to be destroyed here when the
-        // animation ends.
+        // The floating label is destroyed here when the animation ends. It is in spawnedObjects
+        // as well, so an animation cut short leaves none behind.
         if (floatTmp != null)
             Destroy(floatTmp.gameObject);
     }
@@ -1612,6 +1623,7 @@ public class RunMovementScreenView : MonoBehaviour
     private TMP_Text CreateFloatingText(string text, Vector3 worldPosition)
     {
         GameObject textObject = new GameObject("FloatingChangeText");
+        spawnedObjects.Add(textObject);
         textObject.transform.position = worldPosition;
         textObject.transform.rotation = Quaternion.identity;
         textObject.transform.localScale = Vector3.one;
@@ -2348,21 +2360,27 @@ public class RunMovementScreenView : MonoBehaviour
     }
 
     /// <summary>
-    /// The pixel is white so the renderer colour alone decides the final tint.
+    /// The pixel is white so the renderer colour alone decides the final tint. One sprite serves
+    /// every screen, so no texture is left behind per background.
     /// </summary>
     private Sprite CreateOnePixelSprite()
     {
+        if (onePixelSprite != null)
+            return onePixelSprite;
+
         Texture2D texture = new Texture2D(1, 1, TextureFormat.RGBA32, false);
         texture.name = "GeneratedBlackTexture";
         texture.SetPixel(0, 0, Color.white);
         texture.Apply();
 
-        return Sprite.Create(
+        onePixelSprite = Sprite.Create(
             texture,
             new Rect(0f, 0f, 1f, 1f),
             new Vector2(0.5f, 0.5f),
             1f
         );
+
+        return onePixelSprite;
     }
 
     /// <summary>

@@ -48,10 +48,18 @@ public class RunPathChoiceView : MonoBehaviour
 
     private void OnDisable()
     {
-        Unsubscribe();
         // Frames are destroyed on disable, so the next OnEnable rebuilds them from the run as it
         // is then.
         ClearSpawned();
+    }
+
+    /// <summary>
+    /// With no root override the view hides itself by deactivating, so it stays subscribed while
+    /// disabled: the run's next change shows it again. The handlers go when it is destroyed.
+    /// </summary>
+    private void OnDestroy()
+    {
+        Unsubscribe();
     }
 
     private void CacheRefs()
@@ -164,6 +172,9 @@ public class RunPathChoiceView : MonoBehaviour
             RunPathChoiceData choice = run.pathChoices[i];
             if (choice == null)
             {
+                // An empty slot keeps each later frame at its choice's index.
+                spawnedFrames.Add(null);
+                spawnedBaseScales.Add(Vector3.one);
                 continue;
             }
 
@@ -228,8 +239,7 @@ public class RunPathChoiceView : MonoBehaviour
 
             bool isSelected = false;
 
-            // Frames are matched to choices by list index. If a null choice was skipped, later
-            // frames compare against the wrong entry.
+            // Frames are matched to choices by list index; a null choice holds an empty slot.
             if (run.pathChoices != null && i < run.pathChoices.Count && run.pathChoices[i] != null)
             {
                 isSelected = run.selectedPathChoiceId == run.pathChoices[i].uid;

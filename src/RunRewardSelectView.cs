@@ -51,8 +51,16 @@ public class RunRewardSelectView : MonoBehaviour
 
     private void OnDisable()
     {
-        Unsubscribe();
         ClearSpawned();
+    }
+
+    /// <summary>
+    /// With no root override the view hides itself by deactivating, so it stays subscribed while
+    /// disabled: the run's next change shows it again. The handlers go when it is destroyed.
+    /// </summary>
+    private void OnDestroy()
+    {
+        Unsubscribe();
     }
 
     private void CacheRefs()

@@ -66,6 +66,15 @@ public class BetweenBattlesTests
         Assert.Equal("none", game.Scene.RunManager.FindCardInDeck(cardUid).elementId);
         game.Click("EventCard_" + cardUid);
         game.Click("Element_ash");
+        // A screen hidden during the change animation shows the room again, ready to confirm.
+        Assert.True(game.Player.Click("BTN_Pass_Generated"));
+        game.Scene.MovementRoot.SetActive(false);
+        game.Scene.MovementRoot.SetActive(true);
+        game.Player.Settle();
+        Assert.Null(UnityEngine.GameObject.Find("FloatingChangeText"));
+        Assert.Equal("none", game.Scene.RunManager.FindCardInDeck(cardUid).elementId);
+        game.Click("EventCard_" + cardUid);
+        game.Click("Element_ash");
         game.Click("BTN_Pass_Generated");
 
         Assert.Equal("ash", game.Scene.RunManager.FindCardInDeck(cardUid).elementId);

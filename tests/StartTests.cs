@@ -6,6 +6,13 @@ using Xunit;
 
 public class StartTests
 {
+    private static void ToggleMovementRoot(Game game)
+    {
+        game.Scene.MovementRoot.SetActive(false);
+        game.Scene.MovementRoot.SetActive(true);
+        game.Player.Frames(5);
+    }
+
     [Fact]
     public void ShippedDataLoadsWithoutErrorAndRaisesOnLoaded()
     {
@@ -86,9 +93,15 @@ public class StartTests
     public void RulesPagesEndByStartingARunForTheBaseCharacter()
     {
         using Game game = new Game();
+        // A movement screen hidden and shown again shows the poem, and then the rules page, again.
+        game.Player.Frames(5);
+        ToggleMovementRoot(game);
+        Assert.Contains("Сумрак на ветви тяжелые лег,", game.Player.Screen());
         game.SkipPoem();
         foreach (string title in new[] { "Правила", "Комбинации", "Урон", "Особые эффекты", "Попытки" })
         {
+            if (title == "Урон")
+                ToggleMovementRoot(game);
             Assert.Contains(title, game.Player.Screen());
             Assert.Null(game.Run);
             game.Click("BTN_Fullscreen_Pass_Generated");
@@ -127,6 +140,13 @@ public class StartTests
         Assert.Equal(0f, fade.color.a);
         Assert.False(game.Scene.FlowManager.PendingBattleStart);
         Assert.Single(game.Log.FindAll(line => line.Contains("[OccultBattleManager] Battle started.")));
+
+        // A screen set to start covered keeps the fade until the run's first switch fades it in.
+        using Game covered = new Game(scene => Wire.Set(scene.ScreenController, "startWithFadeHidden", false));
+        SpriteRenderer cover = covered.Scene.ScreenController.transform.Find("AUTO_RunFlow_Fade").GetComponent<SpriteRenderer>();
+        Assert.Equal(1f, cover.color.a);
+        covered.StartRun();
+        Assert.Equal(0f, cover.color.a);
     }
 
     [Fact]
