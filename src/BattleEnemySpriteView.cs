@@ -428,12 +428,7 @@ public class BattleEnemySpriteView : MonoBehaviour
             return;
 
         // A new hit restarts the animation and its blink instead of stacking another one.
-        if (hitRoutine != null)
-            StopCoroutine(hitRoutine);
-
-        if (blinkRoutine != null)
-            StopCoroutine(blinkRoutine);
-
+        StopHitReaction();
         hitRoutine = StartCoroutine(HitReactionRoutine(damage));
     }
 

@@ -68,8 +68,7 @@ public class BetweenBattlesTests
         game.Click("Element_ash");
         // A screen hidden during the change animation shows the room again, ready to confirm.
         Assert.True(game.Player.Click("BTN_Pass_Generated"));
-        game.Scene.MovementRoot.SetActive(false);
-        game.Scene.MovementRoot.SetActive(true);
+        game.HideAndShowMovementScreen();
         game.Player.Settle();
         Assert.Null(UnityEngine.GameObject.Find("FloatingChangeText"));
         Assert.Equal("none", game.Scene.RunManager.FindCardInDeck(cardUid).elementId);

@@ -64,6 +64,16 @@ public sealed class Game : IDisposable
         Player.Settle();
     }
 
+    /// <summary>
+    /// Turns the movement screen off and on again, as a screen switch would.
+    /// </summary>
+    public void HideAndShowMovementScreen()
+    {
+        Scene.MovementRoot.SetActive(false);
+        Scene.MovementRoot.SetActive(true);
+        Player.Frames(5);
+    }
+
     public static string HandCard(int index) => "BHV_CARD_HAND_" + (index + 1).ToString("00");
 
     public int HandIndex(Predicate<BattleCardInstance> match) => Battle.hand.FindIndex(match);

@@ -6,13 +6,6 @@ using Xunit;
 
 public class StartTests
 {
-    private static void ToggleMovementRoot(Game game)
-    {
-        game.Scene.MovementRoot.SetActive(false);
-        game.Scene.MovementRoot.SetActive(true);
-        game.Player.Frames(5);
-    }
-
     [Fact]
     public void ShippedDataLoadsWithoutErrorAndRaisesOnLoaded()
     {
@@ -95,13 +88,13 @@ public class StartTests
         using Game game = new Game();
         // A movement screen hidden and shown again shows the poem, and then the rules page, again.
         game.Player.Frames(5);
-        ToggleMovementRoot(game);
+        game.HideAndShowMovementScreen();
         Assert.Contains("Сумрак на ветви тяжелые лег,", game.Player.Screen());
         game.SkipPoem();
         foreach (string title in new[] { "Правила", "Комбинации", "Урон", "Особые эффекты", "Попытки" })
         {
             if (title == "Урон")
-                ToggleMovementRoot(game);
+                game.HideAndShowMovementScreen();
             Assert.Contains(title, game.Player.Screen());
             Assert.Null(game.Run);
             game.Click("BTN_Fullscreen_Pass_Generated");
