@@ -643,7 +643,7 @@ public static class OccultComboEvaluator
         result.formula = damageInfo.formula;
         // Rainbow set and rainbow straight give the same reward: 2 jokers for five cards and 1 for
         // fewer.
-        result.jokerRewardCount = rainbowSet ? (cards.Count >= 5 ? 2 : 1) : (rainbowStraight ? (cards.Count >= 5 ? 2 : 1) : 0);
+        result.jokerRewardCount = rainbowSet || rainbowStraight ? (cards.Count >= 5 ? 2 : 1) : 0;
         // Heal applies only to exactly four of one value. Stun applies only to exactly five. A
         // rainbow does not matter for either.
         result.healFraction = sameValue && cards.Count == 4 ? 0.25f : 0f;
@@ -744,7 +744,7 @@ public static class OccultComboEvaluator
             // Straight bonus multiplier is the card count minus 2, but never below 1. That gives 1
             // for three cards, 2 for four and 3 for five. Example: 2,3,4 of three different
             // elements give a base of 2+3+4 = 9 and a bonus of 9 × 1 = 9, for 18 in total.
-            int multiplier = Mathf.Max(MinValue, cards.Count - 2);
+            int multiplier = Mathf.Max(1, cards.Count - 2);
             int straightDamage = valueSum * multiplier;
 
             info.damage = elementBaseDamage + straightDamage;
@@ -1107,13 +1107,11 @@ public static class OccultComboEvaluator
 
     private static bool AllDifferent<T>(List<T> values)
     {
-        HashSet<T> set = new HashSet<T>(values);
-        return set.Count == values.Count;
+        return UniqueCount(values) == values.Count;
     }
 
     private static int UniqueCount<T>(List<T> values)
     {
-        HashSet<T> set = new HashSet<T>(values);
-        return set.Count;
+        return new HashSet<T>(values).Count;
     }
 }
