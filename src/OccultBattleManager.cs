@@ -699,7 +699,7 @@ public class OccultBattleManager : MonoBehaviour
 
         CurrentBattle.lastDrawSource = "deck";
         CurrentBattle.phase = BattlePhase.PlayerDiscardChoice;
-        CurrentBattle.lastActionLog = $"Игрок взял карту из колоды. Теперь сбрось 1 карту из руки.";
+        CurrentBattle.lastActionLog = "Игрок взял карту из колоды. Теперь сбрось 1 карту из руки.";
 
         RefreshComboAnalysis(CurrentBattle);
         NotifyChanged();
@@ -2272,8 +2272,7 @@ public class OccultBattleManager : MonoBehaviour
 
     public void ApplyRolledEnemyDamageToPlayer()
     {
-        int damage = RollEnemyDamage();
-        ApplyEnemyDamageToPlayer(damage);
+        ApplyEnemyDamageToPlayer(RollEnemyDamage());
     }
 
     private BattleCardInstance CreateRandomEnemyCard()
