@@ -255,9 +255,9 @@ public class BattleHandView : MonoBehaviour
     private SpriteRenderer dimRenderer;
     private Sprite runtimePixelSprite;
     private bool editorPreviewRefreshQueued;
-    private System.Action pendingResolveAnimationCallback;
-    private System.Action pendingEnemyDiscardAnimationCallback;
-    private System.Action pendingReshuffleAnimationCallback;
+    private Action pendingResolveAnimationCallback;
+    private Action pendingEnemyDiscardAnimationCallback;
+    private Action pendingReshuffleAnimationCallback;
 
     private void Awake()
     {
@@ -640,7 +640,7 @@ public class BattleHandView : MonoBehaviour
         return transform.position + drawFlyFallbackWorldOffset;
     }
 
-    private void HandleComboResolveAnimationRequested(OccultBattleState battle, List<string> cardUids, bool fromJokerChoice, System.Action onFinished)
+    private void HandleComboResolveAnimationRequested(OccultBattleState battle, List<string> cardUids, bool fromJokerChoice, Action onFinished)
     {
         if (!Application.isPlaying)
         {
@@ -696,12 +696,12 @@ public class BattleHandView : MonoBehaviour
 
     private void FinishPendingResolveAnimationCallback()
     {
-        System.Action callback = pendingResolveAnimationCallback;
+        Action callback = pendingResolveAnimationCallback;
         pendingResolveAnimationCallback = null;
         callback?.Invoke();
     }
 
-    private void HandleDiscardToDrawReshuffleAnimationRequested(OccultBattleState battle, List<BattleCardInstance> cards, System.Action onFinished)
+    private void HandleDiscardToDrawReshuffleAnimationRequested(OccultBattleState battle, List<BattleCardInstance> cards, Action onFinished)
     {
         if (!Application.isPlaying)
         {
@@ -906,7 +906,7 @@ public class BattleHandView : MonoBehaviour
         {
             if (reshuffleFlyObjects[i] != null)
             {
-                DestroyCardObject(reshuffleFlyObjects[i]);
+                DestroySpawnedObject(reshuffleFlyObjects[i]);
             }
         }
 
@@ -929,19 +929,19 @@ public class BattleHandView : MonoBehaviour
 
             if (child.name.StartsWith(ReshuffleFlyObjectPrefix))
             {
-                DestroyCardObject(child.gameObject);
+                DestroySpawnedObject(child.gameObject);
             }
         }
     }
 
     private void FinishPendingReshuffleAnimationCallback()
     {
-        System.Action callback = pendingReshuffleAnimationCallback;
+        Action callback = pendingReshuffleAnimationCallback;
         pendingReshuffleAnimationCallback = null;
         callback?.Invoke();
     }
 
-    private void HandleEnemyDiscardAnimationRequested(OccultBattleState battle, BattleCardInstance card, System.Action onFinished)
+    private void HandleEnemyDiscardAnimationRequested(OccultBattleState battle, BattleCardInstance card, Action onFinished)
     {
         if (!Application.isPlaying)
         {
@@ -1048,7 +1048,7 @@ public class BattleHandView : MonoBehaviour
         }
         else if (cardObject != null)
         {
-            DestroyCardObject(cardObject);
+            DestroySpawnedObject(cardObject);
         }
 
         isEnemyDiscardFlyAnimating = false;
@@ -1062,7 +1062,7 @@ public class BattleHandView : MonoBehaviour
 
         if (keepObject != null)
         {
-            DestroyCardObject(keepObject);
+            DestroySpawnedObject(keepObject);
         }
 
         if (transform == null)
@@ -1091,7 +1091,7 @@ public class BattleHandView : MonoBehaviour
             }
 
             // Enemy-fly карт может остаться несколько, если предыдущая анимация была оборвана.
-            DestroyCardObject(child.gameObject);
+            DestroySpawnedObject(child.gameObject);
         }
     }
 
@@ -1157,7 +1157,7 @@ public class BattleHandView : MonoBehaviour
 
     private void FinishPendingEnemyDiscardAnimationCallback()
     {
-        System.Action callback = pendingEnemyDiscardAnimationCallback;
+        Action callback = pendingEnemyDiscardAnimationCallback;
         pendingEnemyDiscardAnimationCallback = null;
         callback?.Invoke();
     }
@@ -1527,7 +1527,7 @@ public class BattleHandView : MonoBehaviour
             if (cardView == null)
             {
                 Debug.LogError("[BattleHandView] CardPrefab " + cardPrefab.name + " has no CardView component.");
-                DestroyCardObject(cardObject);
+                DestroySpawnedObject(cardObject);
                 continue;
             }
 
@@ -1564,7 +1564,7 @@ public class BattleHandView : MonoBehaviour
             if (cardView == null)
             {
                 Debug.LogError("[BattleHandView] CardPrefab " + cardPrefab.name + " has no CardView component.");
-                DestroyCardObject(cardObject);
+                DestroySpawnedObject(cardObject);
                 continue;
             }
 
@@ -1750,9 +1750,8 @@ public class BattleHandView : MonoBehaviour
                 }
 
                 float x = -rowWidth * 0.5f + col * stepX;
-                float y = rowY;
 
-                buttons[currentIndex].transform.position = center + new Vector3(x, y, 0f);
+                buttons[currentIndex].transform.position = center + new Vector3(x, rowY, 0f);
                 buttons[currentIndex].transform.rotation = Quaternion.identity;
                 ApplyWorldScale(buttons[currentIndex].transform, parent, jokerChoiceButtonWorldScale);
             }
@@ -2095,7 +2094,7 @@ public class BattleHandView : MonoBehaviour
         dragStartWorld = mouseWorld;
         // The card's z is kept for the whole drag; only x and y follow the mouse.
         dragWorldZ = binding.gameObject.transform.position.z;
-        Vector2 cardWorldPosition = (Vector2)binding.gameObject.transform.position;
+        Vector2 cardWorldPosition = binding.gameObject.transform.position;
         // The offset keeps the grab point under the cursor instead of snapping the card's center
         // to it.
         dragOffset = cardWorldPosition - mouseWorld;
@@ -2400,8 +2399,7 @@ public class BattleHandView : MonoBehaviour
         // This is the inverse of GetCenteredLocalPosition. Example: 5 cards at spacing 2.44 with
         // the cursor at local x = 2.6 give round(2.6/2.44 + 2) = 3. The result can fall outside
         // 0..count-1; the caller clamps it.
-        int resultIndex = Mathf.RoundToInt((local.x / spacing) + center);
-        return resultIndex;
+        return Mathf.RoundToInt((local.x / spacing) + center);
     }
 
     private void ClearDrag()
@@ -3443,7 +3441,7 @@ public class BattleHandView : MonoBehaviour
         {
             elapsed += Time.deltaTime;
             float t = Mathf.Clamp01(elapsed / duration);
-            float eased = 1f - Mathf.Pow(1f - t, 3f);
+            float eased = EaseOutCubic(t);
 
             if (shrinkFireDuringFade)
             {
@@ -3820,7 +3818,7 @@ public class BattleHandView : MonoBehaviour
 
         if (dimObject != null)
         {
-            DestroyCardObject(dimObject);
+            DestroySpawnedObject(dimObject);
             dimObject = null;
             dimRenderer = null;
         }
@@ -3904,7 +3902,7 @@ public class BattleHandView : MonoBehaviour
 
         if (dimToDestroy != null)
         {
-            DestroyCardObject(dimToDestroy);
+            DestroySpawnedObject(dimToDestroy);
         }
 
         RemoveOrphanDimObjects(dimToDestroy);
@@ -3935,7 +3933,7 @@ public class BattleHandView : MonoBehaviour
                 continue;
             }
 
-            DestroyCardObject(child.gameObject);
+            DestroySpawnedObject(child.gameObject);
         }
     }
 
@@ -3999,7 +3997,7 @@ public class BattleHandView : MonoBehaviour
 
             if (cardView == null)
             {
-                DestroyCardObject(cardObject);
+                DestroySpawnedObject(cardObject);
                 continue;
             }
 
@@ -4031,7 +4029,7 @@ public class BattleHandView : MonoBehaviour
         {
             if (spawnedJokerButtons[i] != null)
             {
-                DestroyCardObject(spawnedJokerButtons[i]);
+                DestroySpawnedObject(spawnedJokerButtons[i]);
             }
         }
 
@@ -4044,7 +4042,7 @@ public class BattleHandView : MonoBehaviour
         {
             if (spawnedCards[i] != null)
             {
-                DestroyCardObject(spawnedCards[i]);
+                DestroySpawnedObject(spawnedCards[i]);
             }
         }
 
@@ -4084,14 +4082,14 @@ public class BattleHandView : MonoBehaviour
                 child.name == DiscardHoverCrossName ||
                 (child.name == JokerDimObjectName && child.gameObject != dimObject))
             {
-                DestroyCardObject(child.gameObject);
+                DestroySpawnedObject(child.gameObject);
             }
         }
     }
 
-    private void DestroyCardObject(GameObject cardObject)
+    private void DestroySpawnedObject(GameObject spawnedObject)
     {
-        if (cardObject == null)
+        if (spawnedObject == null)
         {
             return;
         }
@@ -4100,11 +4098,11 @@ public class BattleHandView : MonoBehaviour
         // cleanup goes through here.
         if (Application.isPlaying)
         {
-            Destroy(cardObject);
+            Destroy(spawnedObject);
         }
         else
         {
-            DestroyImmediate(cardObject);
+            DestroyImmediate(spawnedObject);
         }
     }
 
