@@ -136,7 +136,7 @@ public class JokerCardChoiceOverlay2D : MonoBehaviour
         if (sceneButton != null)
         {
             sceneButton.SetTitle(value.ToString());
-            // Registers HandleClick with the second argument true before enabling the button.
+            // Replaces any listener left from an earlier option before enabling the button.
             sceneButton.SetClickAction(HandleClick, true);
             sceneButton.SetInteractable(true);
         }
@@ -166,14 +166,12 @@ public class JokerCardChoiceOverlay2D : MonoBehaviour
         // the tint and keeps its base alpha unless alpha sync is on.
         Color buttonColor = buttonSpriteRenderer.color;
 
-        Color finalColor = new Color(
+        elementSpriteRenderer.color = new Color(
             buttonColor.r,
             buttonColor.g,
             buttonColor.b,
             syncElementAlphaFromButton ? buttonColor.a : elementBaseColor.a
         );
-
-        elementSpriteRenderer.color = finalColor;
     }
 
     private void HandleClick()
