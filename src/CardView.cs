@@ -276,26 +276,26 @@ public class CardView : MonoBehaviour
         if (cardCollider == null)
             return;
 
-        Bounds b = cardCollider.bounds;
+        Bounds bounds = cardCollider.bounds;
         // Extents are floored at 0.0001 so a zero-size collider cannot cause division by zero.
-        float hw = Mathf.Max(0.0001f, b.extents.x);
-        float hh = Mathf.Max(0.0001f, b.extents.y);
-        // dx and dy are the pointer offset from the centre normalised to -1..1; a pointer at the
-        // right edge gives dx = 1 and a yaw of maxTiltDegrees (18 by default).
-        float dx = Mathf.Clamp((worldPoint.x - b.center.x) / hw, -1f, 1f);
-        float dy = Mathf.Clamp((worldPoint.y - b.center.y) / hh, -1f, 1f);
+        float halfWidth = Mathf.Max(0.0001f, bounds.extents.x);
+        float halfHeight = Mathf.Max(0.0001f, bounds.extents.y);
+        // pointerX and pointerY are the pointer offset from the centre normalised to -1..1; a
+        // pointer at the right edge gives pointerX = 1 and a yaw of maxTiltDegrees (18 by default).
+        float pointerX = Mathf.Clamp((worldPoint.x - bounds.center.x) / halfWidth, -1f, 1f);
+        float pointerY = Mathf.Clamp((worldPoint.y - bounds.center.y) / halfHeight, -1f, 1f);
 
-        float s = tiltTowardCursor ? 1f : -1f;
-        float pitch = -dy * maxTiltDegrees * s;
-        float yaw = dx * maxTiltDegrees * s;
+        float tiltSign = tiltTowardCursor ? 1f : -1f;
+        float pitch = -pointerY * maxTiltDegrees * tiltSign;
+        float yaw = pointerX * maxTiltDegrees * tiltSign;
         float roll = 0f;
 
         if (useScreenCornerRocking)
         {
             // The roll sign is opposite to the tilt sign, so the card rocks against the direction
             // of the yaw.
-            float r = tiltTowardCursor ? -1f : 1f;
-            roll = dx * screenRockingDegrees * r;
+            float rollSign = tiltTowardCursor ? -1f : 1f;
+            roll = pointerX * screenRockingDegrees * rollSign;
         }
 
         // The tilt is applied on top of the rest rotation, so a card that is already rotated in
