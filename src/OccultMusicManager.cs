@@ -339,9 +339,8 @@ public class OccultMusicManager : MonoBehaviour
             return null;
 
         int validCount = 0;
-        int i;
 
-        for (i = 0; i < battleClips.Length; i++)
+        for (int i = 0; i < battleClips.Length; i++)
         {
             if (battleClips[i] != null)
                 validCount++;
@@ -356,7 +355,7 @@ public class OccultMusicManager : MonoBehaviour
         int targetIndex = UnityEngine.Random.Range(0, validCount);
         int currentValidIndex = 0;
 
-        for (i = 0; i < battleClips.Length; i++)
+        for (int i = 0; i < battleClips.Length; i++)
         {
             if (battleClips[i] == null)
                 continue;
