@@ -744,14 +744,12 @@ public class RunMovementScreenView : MonoBehaviour
             if (option == null)
                 continue;
 
-            RunRewardOptionData capturedOption = option;
-
             Vector3 framePos = Centered(startX + spacing * i, rewardFrameY);
 
             GameObject frame = CreateFrame(
-                "Reward_" + capturedOption.uid,
-                capturedOption.uid,
-                capturedOption.title,
+                "Reward_" + option.uid,
+                option.uid,
+                option.title,
                 framePos,
                 rewardFrameScale,
                 () =>
@@ -760,11 +758,11 @@ public class RunMovementScreenView : MonoBehaviour
                         return;
 
                     if (flowManager != null)
-                        flowManager.ToggleRewardSelection(capturedOption.uid);
+                        flowManager.ToggleRewardSelection(option.uid);
                 }
             );
 
-            SpawnRewardCard(frame.transform, capturedOption, rewardCardScale);
+            SpawnRewardCard(frame.transform, option, rewardCardScale);
         }
 
         CreatePassButton(
@@ -793,17 +791,15 @@ public class RunMovementScreenView : MonoBehaviour
             if (choice == null)
                 continue;
 
-            RunPathChoiceData capturedChoice = choice;
-
             Vector3 framePos = Centered(startX + spacing * i, pathFrameY);
 
             // With confirmPathOnFrameClick, one click selects and confirms the path, and no pass
             // button is created. currentPassButton then stays null and RefreshPassButtonState does
             // nothing.
             CreateFrame(
-                "Path_" + capturedChoice.uid,
-                capturedChoice.uid,
-                capturedChoice.title,
+                "Path_" + choice.uid,
+                choice.uid,
+                choice.title,
                 framePos,
                 pathFrameScale,
                 () =>
@@ -814,7 +810,7 @@ public class RunMovementScreenView : MonoBehaviour
                     if (flowManager == null)
                         return;
 
-                    flowManager.SelectPathChoice(capturedChoice.uid);
+                    flowManager.SelectPathChoice(choice.uid);
 
                     if (confirmPathOnFrameClick)
                         flowManager.ConfirmPathChoice();
@@ -934,13 +930,11 @@ public class RunMovementScreenView : MonoBehaviour
             if (card == null)
                 continue;
 
-            RuntimeCardInstance capturedCard = card;
-
             Vector3 framePos = Centered(startX + spacing * i, cardFrameY);
 
             GameObject frame = CreateFrame(
-                "EventCard_" + capturedCard.uid,
-                capturedCard.uid,
+                "EventCard_" + card.uid,
+                card.uid,
                 "",
                 framePos,
                 frameScale,
@@ -950,11 +944,11 @@ public class RunMovementScreenView : MonoBehaviour
                         return;
 
                     if (flowManager != null)
-                        flowManager.SelectEventCard(capturedCard.uid);
+                        flowManager.SelectEventCard(card.uid);
                 }
             );
 
-            SpawnRuntimeCard(frame.transform, capturedCard, cardScale);
+            SpawnRuntimeCard(frame.transform, card, cardScale);
         }
     }
 
@@ -970,13 +964,12 @@ public class RunMovementScreenView : MonoBehaviour
         for (int i = 0; i < count; i++)
         {
             string elementId = ev.elementOptions[i];
-            string capturedElementId = elementId;
 
             Vector3 buttonPos = Centered(startX + spacing * i, elementIconButtonY);
 
             GameObject button = CreateElementIconButton(
-                "Element_" + capturedElementId,
-                capturedElementId,
+                "Element_" + elementId,
+                elementId,
                 buttonPos,
                 () =>
                 {
@@ -984,11 +977,11 @@ public class RunMovementScreenView : MonoBehaviour
                         return;
 
                     if (flowManager != null)
-                        flowManager.SelectEventElement(capturedElementId);
+                        flowManager.SelectEventElement(elementId);
                 }
             );
 
-            SpawnElementIcon(button.transform, capturedElementId);
+            SpawnElementIcon(button.transform, elementId);
         }
     }
 
@@ -2010,8 +2003,8 @@ public class RunMovementScreenView : MonoBehaviour
             return;
         }
 
-        float h = targetCamera.orthographicSize * 2f;
-        float w = h * targetCamera.aspect;
+        float height = targetCamera.orthographicSize * 2f;
+        float width = height * targetCamera.aspect;
 
         target.position = new Vector3(
             targetCamera.transform.position.x,
@@ -2019,7 +2012,7 @@ public class RunMovementScreenView : MonoBehaviour
             transform.position.z
         );
 
-        target.localScale = new Vector3(w * 1.25f, h * 1.25f, 1f);
+        target.localScale = new Vector3(width * 1.25f, height * 1.25f, 1f);
     }
 
     /// <summary>
@@ -2041,15 +2034,15 @@ public class RunMovementScreenView : MonoBehaviour
             return;
         }
 
-        float h = targetCamera.orthographicSize * 2f;
-        float w = h * targetCamera.aspect;
+        float height = targetCamera.orthographicSize * 2f;
+        float width = height * targetCamera.aspect;
 
         // Floors a zero-sized sprite so the division stays finite.
         float spriteWidth = Mathf.Max(0.0001f, sprite.bounds.size.x);
         float spriteHeight = Mathf.Max(0.0001f, sprite.bounds.size.y);
 
-        float scaleX = w / spriteWidth;
-        float scaleY = h / spriteHeight;
+        float scaleX = width / spriteWidth;
+        float scaleY = height / spriteHeight;
 
         float uniformScale = Mathf.Max(scaleX, scaleY) * 1.05f;
 
@@ -2075,8 +2068,8 @@ public class RunMovementScreenView : MonoBehaviour
             return;
         }
 
-        float h = targetCamera.orthographicSize * 2f;
-        float w = h * targetCamera.aspect;
+        float height = targetCamera.orthographicSize * 2f;
+        float width = height * targetCamera.aspect;
 
         target.position = new Vector3(
             targetCamera.transform.position.x,
@@ -2084,7 +2077,7 @@ public class RunMovementScreenView : MonoBehaviour
             transform.position.z
         );
 
-        target.localScale = new Vector3(w * 1.25f, h * 1.25f, 1f);
+        target.localScale = new Vector3(width * 1.25f, height * 1.25f, 1f);
     }
 
     /// <summary>
